@@ -61,9 +61,12 @@ public class iTween : MonoBehaviour
     public string type = "", id = "";
     public LoopType loopType;
     public float time;
+    // Private timing state that the skip feature reads by reflection.
+#pragma warning disable CS0169
     private float runningTime, percentage;
     private bool reverse, physics;
     private System.Action apply;
+#pragma warning restore CS0169
     public void TweenStart() { isRunning = true; }
     private void TweenComplete() { isRunning = false; }
 }

@@ -67,9 +67,9 @@ namespace HutongGames.PlayMaker.Actions
     public class ListenForJump : FsmStateAction { public FsmEvent wasPressed; }
     public class ListenForAttack : FsmStateAction { public FsmEvent wasPressed; }
     public class Tk2dWatchAnimationEvents : FsmStateAction { public FsmOwnerDefault gameObject; public FsmEvent animationTriggerEvent, animationCompleteEvent; }
-    public class Tk2dWatchAnimationEventsV3 : Tk2dWatchAnimationEvents { }
-    public class Tk2dPlayAnimationWithEvents : Tk2dWatchAnimationEvents { }
-    public class Tk2dPlayAnimationWithEventsV3 : Tk2dWatchAnimationEvents { }
+    public class Tk2dWatchAnimationEventsV3 : FsmStateAction { public FsmOwnerDefault gameObject; public FsmEvent animationTriggerEvent, animationCompleteEvent; }
+    public class Tk2dPlayAnimationWithEvents : FsmStateAction { public FsmOwnerDefault gameObject; public FsmEvent animationTriggerEvent, animationCompleteEvent; }
+    public class Tk2dPlayAnimationWithEventsV3 : FsmStateAction { public FsmOwnerDefault gameObject; public FsmEvent animationTriggerEvent, animationCompleteEvent; }
     public class Tk2dPlayAnimationWait : FsmStateAction { public FsmOwnerDefault Target; }
     public class EaseFsmAction : FsmStateAction
     {

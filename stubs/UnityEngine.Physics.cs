@@ -179,6 +179,18 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On }
 }
 
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    /// <summary>Stand-in: a UI canvas; children of a screen-space one are placed in pixels.</summary>
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode;
+        public int sortingOrder;
+    }
+}
+
 namespace UnityEngine.UI
 {
     public class Graphic : Behaviour

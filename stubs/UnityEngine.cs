@@ -144,6 +144,7 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) => new();
         public void StopCoroutine(IEnumerator routine) { }
+        public void StopCoroutine(Coroutine routine) { }
         public void StopAllCoroutines() { }
     }
 

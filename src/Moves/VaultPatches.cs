@@ -32,4 +32,19 @@ internal static class VaultPatches
             Log.Error(ex);
         }
     }
+
+    /// <summary>Every state a PlayMaker machine enters goes to the detector, which keeps the sprint machine's.</summary>
+    [HarmonyPostfix]
+    [HarmonyPatch(typeof(Fsm), "EnterState")]
+    private static void EnterState(Fsm __instance, FsmState state)
+    {
+        try
+        {
+            VaultDetector.OnEnterState(__instance, state);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex);
+        }
+    }
 }

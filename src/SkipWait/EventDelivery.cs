@@ -14,7 +14,6 @@ using System.Linq;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 
-using SpeedrunGym.Source.Fast;
 
 /// <summary>
 /// Routes events the skipped machine was going to receive to whoever was going to deliver them.
