@@ -156,7 +156,8 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; private set; }
 
-        /// <summary>Stand-in for the player loop: one frame runs Update, then LateUpdate, on live behaviours.</summary>
+        /// <summary>Stand-in for the player loop: one frame runs Update, then LateUpdate, on live behaviours;
+        /// as in Unity, a behaviour's exception is logged and the frame goes on.</summary>
         public static void Step(float dt = 1f / 60f)
         {
             deltaTime = dt;
@@ -164,7 +165,9 @@ namespace UnityEngine
             frameCount++;
             foreach (var phase in new[] { "Update", "LateUpdate" })
                 foreach (var b in GameObject.all.ToList().SelectMany(g => g.components.OfType<MonoBehaviour>().ToList()))
-                    if (b && b.isActiveAndEnabled) b.Call(phase);
+                    if (b && b.isActiveAndEnabled)
+                        try { b.Call(phase); }
+                        catch (System.Reflection.TargetInvocationException e) { Console.Error.WriteLine(e.InnerException); }
         }
     }
 
