@@ -14,7 +14,7 @@ using SpeedrunGym.Source.WorldToasts;
 using UnityEngine;
 
 const string Usage = "usage: example start | toast TEXT X Y | stepjump PEAK_HEIGHT [repress] | silkwaste SILK MAX"
-    + " | vault WALL_DISTANCE LEDGE_TOP | jumptiming FRAMES | pogo FRAMES";
+    + " | vault WALL_DISTANCE LEDGE_TOP | jumptiming FRAMES | pogo FRAMES | dummy Normal|EffectOnly|None | tint";
 
 try
 {
@@ -28,6 +28,8 @@ try
         ["vault", var distance, var top] => Vault(Number(distance), Number(top)),
         ["jumptiming", var frames] => JumpTiming(Whole(frames)),
         ["pogo", var frames] => Pogo(Whole(frames)),
+        ["dummy", var mode] when Enum.IsDefined(typeof(DummyContactDamage), mode) => Dummy(mode),
+        ["tint"] => Tint(),
         _ => Fail(),
     };
 }
@@ -271,5 +273,72 @@ static int Pogo(int frames)
     animation.UpdateState(ActorStates.grounded);
     Console.WriteLine($"airborne -> grounded on frame {Time.frameCount}:");
     PrintToasts();
+    return 0;
+}
+
+// Spawns a dummy with the configured key, then lets the dummy and a plain enemy touch the hero.
+static int Dummy(string mode)
+{
+    var hero = Scene($"[Training Dummy]\nContact Damage = {mode}\nSpawn = F5\n");
+    UnityInput.Current.SetKey(KeyCode.F5, true);
+    Time.Step();
+    UnityInput.Current.SetKey(KeyCode.F5, false);
+    var dummy = UnityEngine.Object.FindAnyObjectByType<TrainingDummyBehaviour>();
+    var enemy = new GameObject("Enemy").AddComponent<DamageHero>();
+    Console.WriteLine($"Contact Damage = {mode}; hero health {PlayerData.instance.health}");
+    foreach (var damage in new[] { dummy.GetComponent<DamageHero>(), enemy })
+    {
+        DamageHero.ToggleDamaged(damage, true);
+        Console.WriteLine($"{damage.name} touches the hero: health {PlayerData.instance.health}, TakeNoDamage {hero.takeNoDamage}");
+    }
+    return 0;
+}
+
+// Enemies in each case the tint tells apart; layer 12 is made to ignore Attack.
+static int Tint()
+{
+    Scene("[Unhittable Tint]\nEnabled = true\n");
+    Physics2D.IgnoreLayerCollision(12, LayerMask.NameToLayer("Attack"));
+    HealthManager Enemy(string name, bool flash = true, int layer = 11)
+    {
+        var go = new GameObject(name) { layer = layer };
+        go.AddComponent<BoxCollider2D>();
+        if (flash) go.AddComponent<SpriteFlash>();
+        return go.AddComponent<HealthManager>();
+    }
+    Enemy("hittable");
+    Enemy("invincible").IsInvincible = true;
+    var shielded = Enemy("invincible from one direction");
+    (shielded.IsInvincible, shielded.InvincibleFromDirection) = (true, 1);
+    Enemy("on layer 12, which ignores Attack", layer: 12);
+    var body = new GameObject("child collider with its own Rigidbody2D");
+    body.AddComponent<SpriteFlash>();
+    var part = new GameObject("part");
+    part.transform.SetParent(body.transform);
+    part.AddComponent<BoxCollider2D>();
+    part.AddComponent<Rigidbody2D>();
+    body.AddComponent<HealthManager>();
+    Enemy("invincible without SpriteFlash", flash: false).IsInvincible = true;
+
+    void Print(string when)
+    {
+        Console.WriteLine(when + ":");
+        foreach (var hm in HealthManager.EnumerateActiveEnemies())
+            Console.WriteLine(hm.TryGetComponent<SpriteFlash>(out var flash)
+                ? $"  {hm.name}: {(flash.ExtraMixAmount > 0f ? $"tinted {flash.ExtraMixColor} x {flash.ExtraMixAmount}" : "not tinted")}"
+                : $"  {hm.name}: no SpriteFlash");
+    }
+
+    for (int i = 0; i < 3; i++)
+        Time.Step();
+    Print("after 3 frames");
+    UnhittableTint.Enabled.Value = false;
+    Time.Step();
+    Print("feature switched off, 1 frame");
+    UnhittableTint.Enabled.Value = true;
+    Time.Step();
+    Print("switched on again, 1 frame");
+    UnityEngine.Object.Destroy(SpeedrunGymPlugin.Instance.gameObject);
+    Print("plug-in destroyed");
     return 0;
 }
