@@ -188,8 +188,9 @@ static int Vault(float distance, float top)
     var bools = new[] { "Is Clamber Blocked", "On Conveyor", "High Wall" }.Select(name => new FsmBool { Name = name }).ToList();
     hero.sprintFSM.FsmVariables.BoolVariables.AddRange(bools);
     hero.mantleFSM = Machine("Mantle", new FsmState("Idle"), new FsmState("Mantle"));
-    var ledge = Block(0.25f + distance, -3f, top);
-    Console.WriteLine($"ledge face {0.25f + distance:0.00}, top {top:0.00}; hero feet -0.65, pivot 0, head 0.65");
+    float face = 0.25f + distance;
+    var ledge = Block(face, -3f, top);
+    Console.WriteLine($"ledge face {face:0.00}, top {top:0.00}; hero feet -0.65, pivot 0, head 0.65");
 
     void Dash(string what, float speed, string mantle = "Idle", string blocked = null)
     {
@@ -222,7 +223,7 @@ static int Vault(float distance, float top)
     PrintToasts(vaulted);
 
     UnityEngine.Object.Destroy(ledge);
-    Block(0.25f + distance, top - 0.3f, top);
+    Block(face, top - 0.3f, top);
     Dash("dash at the ledge as a 0.3u thick platform", hero.DASH_SPEED);
     return 0;
 }

@@ -10,7 +10,7 @@ namespace SpeedrunGym.Tests;
 
 public class MoveTests
 {
-    private static string[] Toasts() => WorldToastManager.Toasts.Select(t => t.Text.text).ToArray();
+    internal static string[] Toasts() => WorldToastManager.Toasts.Select(t => t.Text.text).ToArray();
 
     // Jumps from the ground to the peak, then starts falling; a repress lets go while rising and
     // presses jump again.
@@ -166,7 +166,7 @@ public sealed class VaultTests : System.IDisposable
         Sprint.Update();
         Time.Step();
         Sprint.SetState("Dash End");
-        return WorldToastManager.Toasts.Select(t => t.Text.text).ToArray();
+        return MoveTests.Toasts();
     }
 
     public void Dispose() => host.Dispose();
@@ -180,7 +180,7 @@ public sealed class VaultTests : System.IDisposable
         Sprint.SetState("Vault!");
         Hero.transform.position = new Vector3(0f, 0.5f);
         Time.Step();
-        Assert.Equal(["Vault +0.20u"], WorldToastManager.Toasts.Select(t => t.Text.text));
+        Assert.Equal(["Vault +0.20u"], MoveTests.Toasts());
     }
 
     [Theory]
