@@ -613,7 +613,7 @@ static partial class ActionCatalog
                         // Object targets are resolved through the delayed event's own FSM, so an
                         // owner default names the FSM's owner.
                         var go = delayed.fsm.GetOwnerDefaultTarget(target.gameObject);
-                        return go is not null ? go.name : "nothing";
+                        return go ? go.name : "nothing";
                     case FsmEventTarget.EventTarget.FSMComponent:
                         return target.fsmComponent ? FsmStepper.Name(target.fsmComponent) : "nothing";
                     default:

@@ -83,6 +83,7 @@ internal static class SkipWaitFeature
         // frames before t=5.10, does nothing; from t=5.10 on, each frame with the key held runs
         // another skip.
         holdSince = Time.time;
+        holdStoppedAtRoar = false;
         Report(RunSkip(log));
     }
 
