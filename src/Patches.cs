@@ -6,7 +6,6 @@
  * for dummy hits, and the postfix turns it off only when that flag was set.
  */
 using HarmonyLib;
-using SpeedrunGym.Source.WorldToasts;
 using UnityEngine;
 
 namespace SpeedrunGym.Source;

@@ -167,6 +167,4 @@ namespace HutongGames.PlayMaker
         public float Timer => timer;
         public bool Finished => timer <= 0f;
     }
-
-    public static class ActionHelpers { }
 }

@@ -173,12 +173,6 @@ namespace UnityEngine.SceneManagement
     }
 }
 
-namespace UnityEngine.Rendering
-{
-    /// <summary>Stand-in: the namespace the skip feature imports.</summary>
-    public enum ShadowCastingMode { Off, On }
-}
-
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }

@@ -9,12 +9,10 @@
  * handles into iTween's private state.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.Rendering;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HutongGames.PlayMaker.Actions;
 using UnityEngine;
-using ActionHelpers = HutongGames.PlayMaker.ActionHelpers;
 using FsmState = HutongGames.PlayMaker.FsmState;
 
 namespace SpeedrunGym.Source.SkipWait;

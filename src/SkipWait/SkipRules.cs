@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using HutongGames.PlayMaker.Actions;
 using UnityEngine;
