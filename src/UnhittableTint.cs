@@ -80,8 +80,8 @@ internal static class UnhittableTint
             if (Physics2D.GetIgnoreLayerCollision(layer, attackLayer)) continue;
 
             // Child colliders carrying their own Rigidbody2D don't count.
-            var hmChild = collider.gameObject == hm.gameObject;
-            if (!hmChild && collider.TryGetComponent<Rigidbody2D>(out _)) continue;
+            var onEnemyObject = collider.gameObject == hm.gameObject;
+            if (!onEnemyObject && collider.TryGetComponent<Rigidbody2D>(out _)) continue;
             // The first enabled collider that passes both checks makes the enemy hittable; if none
             // passes, the enemy counts as unhittable.
             return true;

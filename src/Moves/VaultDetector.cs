@@ -134,8 +134,8 @@ internal static class VaultDetector
         // While a mantle is active, a pre-dash out-of-reach miss becomes a timing note. Any other
         // non-null, non-wall miss shows its Describe text.
         if (hero.mantleFSM.ActiveStateName != MantleIdleState
-            && lastMiss is Miss.OutOfReach { PreDash: true } out_of_reach)
-            HeroToast(hero, $"dash timing ({out_of_reach.Distance:0.00}u)", FailColor);
+            && lastMiss is Miss.OutOfReach { PreDash: true } outOfReach)
+            HeroToast(hero, $"dash timing ({outOfReach.Distance:0.00}u)", FailColor);
         // Hit a wall: a navigation failure, not vault practice — say nothing.
         else if (lastMiss is Miss and not Miss.Wall)
             HeroToast(hero, Describe(lastMiss!), FailColor);

@@ -163,12 +163,12 @@ static partial class ActionCatalog
             case NextFrameEvent nextFrame:
                 return new EventWait("next frame", () =>
                 {
-                    var landed = fsm.ActiveState;
+                    var before = fsm.ActiveState;
                     // Finish is called before the event fires, so the action is already marked
                     // finished when the transition happens.
                     nextFrame.Finish();
                     fsm.Event(nextFrame.sendEvent);
-                    req.Log.Line($"{stateName}: skipped a frame{FsmStepper.Transition(fsm, landed)}");
+                    req.Log.Line($"{stateName}: skipped a frame{FsmStepper.Transition(fsm, before)}");
                     return SkipResult.Done;
                 });
 
@@ -707,12 +707,10 @@ static partial class ActionCatalog
             return new TimedWait(target, float.PositiveInfinity, _ => { });
         }
 
-        var moving = obj;
-        var rigid = body;
         // The target height is compareTo plus its offset. Distance is signed, positive when the
         // target is above.
-        var distance = check.compareTo.Value + check.compareToOffset.Value - moving.transform.position.y;
-        var velocity = rigid.linearVelocity.y;
+        var distance = check.compareTo.Value + check.compareToOffset.Value - obj.transform.position.y;
+        var velocity = body.linearVelocity.y;
         // Falling can only set off lessThan and rising only greaterThan, so the event for the
         // direction of travel must exist.
         var reached = velocity < 0f ? check.lessThan : check.greaterThan;
@@ -722,7 +720,7 @@ static partial class ActionCatalog
             ? Mathf.Max(0f, (Mathf.Abs(distance) - check.tolerance.Value) / Mathf.Abs(velocity))
             : float.PositiveInfinity;
         // Stepping moves the transform by the body's velocity without changing that velocity.
-        return new TimedWait(target, remaining, dt => moving.transform.position += (Vector3)(rigid.linearVelocity * dt));
+        return new TimedWait(target, remaining, dt => obj.transform.position += (Vector3)(body.linearVelocity * dt));
     }
 
     private static TimedWait AnimationWait(

@@ -63,7 +63,7 @@ internal static class FsmStepper
 
         // Without a condition, the loop ends only when Step stops making progress or the step cap
         // is hit.
-        for (int step = 0; reached != null ? !reached() : true; step++)
+        for (int step = 0; reached == null || !reached(); step++)
         {
             if (step == MaxSkipSteps)
             {

@@ -38,20 +38,20 @@ internal static class RoutineTracker
         routines.Add(new SkipRoutine(owner, inner, startsVideo));
     }
 
-    internal static bool Has<T>(Func<T, bool> owner = null) where T : class
+    internal static bool Has<T>(Func<T, bool> ownerMatches = null) where T : class
     {
         DropStopped();
 
-        return routines.Any(r => r.Owner is T typed && (owner is null || owner(typed)));
+        return routines.Any(r => r.Owner is T typed && (ownerMatches is null || ownerMatches(typed)));
     }
 
-    internal static void FastForward<T>(Func<T, bool> owner = null) where T : class
+    internal static void FastForward<T>(Func<T, bool> ownerMatches = null) where T : class
     {
         DropStopped();
 
         // Each Finish returns only after Stop has removed the routine, or it throws, so the loop
         // moves on to the next newest match.
-        while (routines.LastOrDefault(r => r.Owner is T typed && (owner is null || owner(typed))) is { } routine)
+        while (routines.LastOrDefault(r => r.Owner is T typed && (ownerMatches is null || ownerMatches(typed))) is { } routine)
         {
             routine.Finish();
         }
@@ -80,11 +80,11 @@ internal static class RoutineTracker
         }
     }
 
-    internal static string Describe<T>(Func<T, bool> owner = null) where T : class
+    internal static string Describe<T>(Func<T, bool> ownerMatches = null) where T : class
     {
         DropStopped();
 
-        return string.Join(", ", routines.Where(r => r.Owner is T typed && (owner is null || owner(typed)))
+        return string.Join(", ", routines.Where(r => r.Owner is T typed && (ownerMatches is null || ownerMatches(typed)))
             .Select(r => r.Owner.name));
     }
 

@@ -60,7 +60,7 @@ internal sealed class SkipRequest
         SceneLoad sceneLoadAtStart = GameManager.instance.LastSceneLoad;
 
         List<string> skipped = new();
-        bool anythingElse = false;
+        bool skippedAnything = false;
         try
         {
             // A state can be reentered and start waiting again in the same round
@@ -86,7 +86,7 @@ internal sealed class SkipRequest
                     {
                         break;
                     }
-                    anythingElse = true;
+                    skippedAnything = true;
                     skipped.Add("cutscene");
                     // Restarting the round re-applies the priority order from the top.
                     continue;
@@ -94,14 +94,14 @@ internal sealed class SkipRequest
 
                 if (SkipUIMsg())
                 {
-                    anythingElse = true;
+                    skippedAnything = true;
                     skipped.Add("message");
                     continue;
                 }
 
                 if (RoutineTracker.Has<DialogueBox>())
                 {
-                    anythingElse = true;
+                    skippedAnything = true;
                     skipped.Add("dialogue");
                     FastForwardDialogue();
                     continue;
@@ -112,7 +112,7 @@ internal sealed class SkipRequest
                 {
                     break;
                 }
-                anythingElse = true;
+                skippedAnything = true;
                 // Nothing ends the loop with no further skip; Done goes on to another round; Break
                 // records the roar stop and ends the loop.
                 if (fsmResult == SkipResult.Break)
@@ -122,7 +122,7 @@ internal sealed class SkipRequest
                 }
             }
 
-            if (!anythingElse)
+            if (!skippedAnything)
             {
                 // When the hero accepts input nothing is listed as blocking; otherwise each
                 // skippable FSM is listed with its active state and what it is awaiting.
@@ -148,16 +148,16 @@ internal sealed class SkipRequest
             DialogueBox.HideInstant();
         }
 
-        var lastSceneLoad = GameManager.instance;
+        var gm = GameManager.instance;
         // Only a load that differs from the one seen at the start is handed on, so a transition
         // already under way before the request is left alone.
-        if (lastSceneLoad.IsInSceneTransition && lastSceneLoad.LastSceneLoad != sceneLoadAtStart)
+        if (gm.IsInSceneTransition && gm.LastSceneLoad != sceneLoadAtStart)
         {
-            SkipWaitFeature.ContinueAfterSceneLoad(lastSceneLoad.LastSceneLoad);
+            SkipWaitFeature.ContinueAfterSceneLoad(gm.LastSceneLoad);
         }
         // Distinct collapses repeats, e.g. two cutscene rounds and one message give "Skipped:
         // cutscene, message".
-        return anythingElse
+        return skippedAnything
             ? "Skipped: " + string.Join(", ", skipped.Distinct())
             : "Nothing to skip";
     }

@@ -147,9 +147,7 @@ internal static class SkipWaitFeature
         // this synchronous run.
         RequestPatches.Ensure();
         log ??= new();
-        SkipRequest request = new(log)
-        {
-        };
+        SkipRequest request = new(log);
         Current = request;
         try
         {
